@@ -31,7 +31,10 @@ namespace BridaFen
             Close();
             try
             {
-                udp = new UdpClient(port);
+                udp = new UdpClient(AddressFamily.InterNetwork);
+                // Mono marks every new socket reusable, which would let two listeners share a port.
+                udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
                 mError = "";
                 UdpClient listener = udp;
                 new Thread(() => Receive(listener)) { IsBackground = true }.Start();
