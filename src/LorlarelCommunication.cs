@@ -29,21 +29,22 @@ namespace BridaFen
         public void InitializeUdpListener(int port)
         {
             Close();
+            UdpClient listener = new UdpClient(AddressFamily.InterNetwork);
             try
             {
-                udp = new UdpClient(AddressFamily.InterNetwork);
                 // Mono marks every new socket reusable, which would let two listeners share a port.
-                udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
-                udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
-                mError = "";
-                UdpClient listener = udp;
-                new Thread(() => Receive(listener)) { IsBackground = true }.Start();
+                listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                listener.Client.Bind(new IPEndPoint(IPAddress.Any, port));
             }
             catch (Exception e)
             {
-                udp = null;
+                listener.Close();
                 mError = e.Message;
+                return;
             }
+            udp = listener;
+            mError = "";
+            new Thread(() => Receive(listener)) { IsBackground = true }.Start();
         }
 
         public void Close()

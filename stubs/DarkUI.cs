@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace DarkUI.Docking
 {
-    public enum DarkDockArea { None, Left, Right, Bottom }
+    public enum DarkDockArea { None, Right }
 
     public class DarkToolWindow : UserControl
     {
