@@ -111,7 +111,7 @@ static class Devices
         byte[] payload = new byte[size];
         BitConverter.GetBytes((int)Math.Round(double.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture) * 1e7)).CopyTo(payload, offset);
         BitConverter.GetBytes((int)Math.Round(double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) * 1e7)).CopyTo(payload, offset + 4);
-        if (msgId == 242) BitConverter.GetBytes((ulong)DateTime.UtcNow.Ticks / 10).CopyTo(payload, 52);
+        if (msgId == 242) BitConverter.GetBytes((ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / 10).CopyTo(payload, 52);
         int len = size;
         while (len > 1 && payload[len - 1] == 0) len--;
         byte[] frame = new byte[10 + len + 2];
