@@ -94,7 +94,12 @@ namespace BridaFen
         private void Btn_PosSet_MouseClick(object sender, MouseEventArgs e)
         {
             // Saves the cursor so that both Escape and the next map click can restore it. Both
-            // paths unhook both handlers, which makes the pick a one-shot action.
+            // paths unhook both handlers, which makes the pick a one-shot action. A second press
+            // while the pick is armed changes nothing, so the cross is never saved as the cursor.
+            if (gdGCS.MainView._dockMap.MainMap.Cursor == Cursors.Cross)
+            {
+                return;
+            }
             cursorState = gdGCS.MainView._dockMap.MainMap.Cursor;
             gdGCS.MainView._dockMap.MainMap.Cursor = Cursors.Cross;
             gdGCS.MainView._dockMap.MainMap.MouseDown += MainMap_MouseDown;
@@ -731,9 +736,11 @@ namespace BridaFen
 
                     if (darkCheckBoxUseGps.Checked)
                     {
-                        // Azimuth commands are sent only past this distance. Each qualifying tick
-                        // sends one, so with the box checked the tracker is re-aimed every 2.5 s.
-                        if (rangeKm > 20.0)
+                        // Azimuth commands are sent only past this distance, and, like every
+                        // command, only once a position packet has given the pedestal's serial.
+                        // Each qualifying tick sends one, so with the box checked the tracker is
+                        // re-aimed every 2.5 s.
+                        if ((rangeKm > 20.0) && (pedestral_MAC != 0))
                         {
                             LorlarelMsgPedestalCommandSet msg = new LorlarelMsgPedestalCommandSet(
                                                 pedestral_MAC,

@@ -228,7 +228,7 @@ namespace BridaFen.Tests
         {
             using (var s = new Station())
             {
-                s.Send(Position(0));
+                s.Send(Status(1));
                 byte[] home = LatLon(47.0, 8.0, 0, 60);
                 BitConverter.GetBytes(123456UL).CopyTo(home, 52);
                 SendMavlink(242, home);
@@ -240,6 +240,8 @@ namespace BridaFen.Tests
                 Assert.Equal("90.0°", s.Text("txt_bearing"));
 
                 s.Do(() => ((CheckBox)s.Find("darkCheckBoxUseGps")).Checked = true);
+                Assert.Null(s.Next(3000));
+                s.Send(Position(0));
                 AssertCommand(s.Next(4000), LorlarelMsgPedestalCommandSet.SET_AZIMUTH, 900);
             }
         }
