@@ -38,7 +38,7 @@ namespace BridaFen
         {
             btn_PosSet.MouseClick += Btn_PosSet_MouseClick;
         }
-        private void UpdateNetttact(LorlarelMessage m)
+        private void UpdateFromMessage(LorlarelMessage m)
         {
             if (m is LorlarelMsgPedestalpositionstatus)
             {
@@ -85,9 +85,9 @@ namespace BridaFen
             if (IsHandleCreated)
             {
                 // Packets arrive from the communication layer, and UI controls may only be touched
-                // on their own thread. Invoke blocks the caller until UpdateNetttact finishes.
+                // on their own thread. Invoke blocks the caller until UpdateFromMessage finishes.
                 // Packets that arrive before the handle exists are dropped.
-                Invoke((MethodInvoker)delegate { UpdateNetttact(m); });
+                Invoke((MethodInvoker)delegate { UpdateFromMessage(m); });
             }
         }
 
@@ -353,7 +353,7 @@ namespace BridaFen
             btn_CCW.Text = "Rotate CCW";
             btn_CCW.Click += btn_CCW_Click;
             btn_CCW.Leave += btn_CCW_Leave;
-            btn_CCW.MouseClick += btn_CCW_Click;
+            btn_CCW.MouseClick += btn_CCW_MouseClick;
             btn_CCW.MouseDown += btn_CCW_MouseDown;
             btn_CCW.MouseLeave += btn_CCW_MouseLeave;
             btn_CCW.MouseUp += btn_CCW_MouseUp;
@@ -613,7 +613,7 @@ namespace BridaFen
             StopRotate();
         }
 
-        private void btn_CCW_Click(object sender, MouseEventArgs e)
+        private void btn_CCW_MouseClick(object sender, MouseEventArgs e)
         {
             Rotate(false);
         }
@@ -725,14 +725,13 @@ namespace BridaFen
                                             (double)gdGCS.MainView.MavConnection.CurrentState.GlobalPositionInt.Lon * 1e-07);
                     PointLatLngAlt antLocation = new PointLatLngAlt(antennaLocation);
 
-                    // The result is scaled by 0.001 for the "km" display below, so this value is
-                    // treated as metres despite its name. The 20.0 check further down compares
-                    // that same unscaled value.
-                    double rangeKm = antLocation.GetDistance(uav);
+                    // The range is in metres. It is scaled by 0.001 for the "km" display below, and
+                    // the 20.0 check further down compares the unscaled metres.
+                    double rangeMetres = antLocation.GetDistance(uav);
                     double bearing = antLocation.GetBearing(uav);
 
                     txt_bearing.Text = string.Format("{0:F1}°", bearing);
-                    txt_range.Text = string.Format("{0:F1}km", rangeKm * 0.001);
+                    txt_range.Text = string.Format("{0:F1}km", rangeMetres * 0.001);
 
                     if (darkCheckBoxUseGps.Checked)
                     {
@@ -740,7 +739,7 @@ namespace BridaFen
                         // command, only once a position packet has given the pedestal's serial.
                         // Each qualifying tick sends one, so with the box checked the tracker is
                         // re-aimed every 2.5 s.
-                        if ((rangeKm > 20.0) && (pedestral_MAC != 0))
+                        if ((rangeMetres > 20.0) && (pedestral_MAC != 0))
                         {
                             LorlarelMsgPedestalCommandSet msg = new LorlarelMsgPedestalCommandSet(
                                                 pedestral_MAC,
