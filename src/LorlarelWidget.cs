@@ -520,7 +520,7 @@ namespace BridaFen
                 LorlarelMsgPedestalModeSelect msg = new LorlarelMsgPedestalModeSelect(
                                     pedestral_MAC,
                                     nt_com.GetSeq(),
-                                    (byte)2);
+                                    2);
                 msg.Manual();
                 nt_com.SendMessage(msg.Serialize());
             }
@@ -537,10 +537,9 @@ namespace BridaFen
                 LorlarelMsgPedestalModeSelect msg = new LorlarelMsgPedestalModeSelect(
                                     pedestral_MAC,
                                     nt_com.GetSeq(),
-                                    (byte)2);
+                                    2);
                 msg.RSSI();
-                byte[] b = msg.Serialize();
-                nt_com.SendMessage(b);
+                nt_com.SendMessage(msg.Serialize());
             }
         }
 
@@ -557,12 +556,12 @@ namespace BridaFen
         {
             if ((pedestral_MAC != 0) && manual_rotate)
             {
-                LorlarelMsgPedestalCommandSet pc = new LorlarelMsgPedestalCommandSet(pedestral_MAC, nt_com.GetSeq(), (byte)0, 0);
+                LorlarelMsgPedestalCommandSet pc = new LorlarelMsgPedestalCommandSet(pedestral_MAC, nt_com.GetSeq(), LorlarelMsgPedestalCommandSet.STOP, 0);
                 nt_com.SendMessage(pc.Serialize());
             }
         }
         /// <summary>
-        /// Builds the command as zero and then applies the direction. Each MouseDown, Click and
+        /// Builds the command as a stop and then applies the direction. Each MouseDown, Click and
         /// MouseClick calls this again, so one click can send several rotate commands.
         /// </summary>
         private void Rotate(bool cw = true)
@@ -570,7 +569,7 @@ namespace BridaFen
             if (pedestral_MAC != 0)
             {
                 manual_rotate = true;
-                LorlarelMsgPedestalCommandSet pc = new LorlarelMsgPedestalCommandSet(pedestral_MAC, nt_com.GetSeq(), (byte)0, 0);
+                LorlarelMsgPedestalCommandSet pc = new LorlarelMsgPedestalCommandSet(pedestral_MAC, nt_com.GetSeq(), LorlarelMsgPedestalCommandSet.STOP, 0);
                 if (cw)
                 {
                     pc.RotateCW();
@@ -701,17 +700,15 @@ namespace BridaFen
                     // 473977418 * 1e-07 gives 47.3977418°. A zero in any field is treated as "no
                     // home yet", so a real fix exactly on the equator or the prime meridian is
                     // ignored.
-                    UpdateMarker(new PointLatLng((double)gdGCS.MainView.MavConnection.CurrentState.HomePosition.Latitude * 1e-07,
-                                                (double)gdGCS.MainView.MavConnection.CurrentState.HomePosition.Longitude * 1e-07));
+                    UpdateMarker(new PointLatLng(gdGCS.MainView.MavConnection.CurrentState.HomePosition.Latitude * 1e-07,
+                                                gdGCS.MainView.MavConnection.CurrentState.HomePosition.Longitude * 1e-07));
                     UpdateTextBox("using UAV home position");
                 }
             }
             else
             {
-                PointLatLng ant = antennaLocation;
-
-                txt_lat.Text = string.Format("{0:F6}", ant.Lat);
-                txt_lon.Text = string.Format("{0:F6}", ant.Lng);
+                txt_lat.Text = string.Format("{0:F6}", antennaLocation.Lat);
+                txt_lon.Text = string.Format("{0:F6}", antennaLocation.Lng);
 
                 if ((gdGCS.MainView.MavConnection != null)
                                 && (gdGCS.MainView.MavConnection.CurrentState != null)
@@ -721,8 +718,8 @@ namespace BridaFen
                 {
                     // GlobalPositionInt is also in degrees times 1e7. A zero latitude or longitude
                     // skips the bearing and range update, so the boxes keep their last values.
-                    PointLatLngAlt uav = new PointLatLngAlt((double)gdGCS.MainView.MavConnection.CurrentState.GlobalPositionInt.Lat * 1e-07,
-                                            (double)gdGCS.MainView.MavConnection.CurrentState.GlobalPositionInt.Lon * 1e-07);
+                    PointLatLngAlt uav = new PointLatLngAlt(gdGCS.MainView.MavConnection.CurrentState.GlobalPositionInt.Lat * 1e-07,
+                                            gdGCS.MainView.MavConnection.CurrentState.GlobalPositionInt.Lon * 1e-07);
                     PointLatLngAlt antLocation = new PointLatLngAlt(antennaLocation);
 
                     // The range is in metres. It is scaled by 0.001 for the "km" display below, and
@@ -744,7 +741,7 @@ namespace BridaFen
                             LorlarelMsgPedestalCommandSet msg = new LorlarelMsgPedestalCommandSet(
                                                 pedestral_MAC,
                                                 nt_com.GetSeq(),
-                                                0, 0);
+                                                LorlarelMsgPedestalCommandSet.STOP, 0);
                             msg.SetAzimuth(bearing);
                             nt_com.SendMessage(msg.Serialize());
                         }
